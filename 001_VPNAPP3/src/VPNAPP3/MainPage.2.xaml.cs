@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using Essentials = Xamarin.Essentials.VersionTracking;
 using Xamarin.Essentials;
 using System;
 using System.Collections.Generic;

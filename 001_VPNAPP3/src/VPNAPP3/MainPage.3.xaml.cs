@@ -58,7 +58,7 @@ namespace VPNAPP3
                                 string userid = Decrypt(res);
                                 if (!string.IsNullOrEmpty(userid))
                                 {
-                                    this.userId = userid;
+                                    userId = userid;
                                 }
                                 else
                                 {
@@ -82,7 +82,7 @@ namespace VPNAPP3
         /// Sends the saved push token to "add_user", tagged with the current network type. The
         /// request is skipped if tokenSource was cancelled during the short delay.
         /// </summary>
-        private async Task registerFCMToken(string nextOperation)
+        private async Task registerFCMToken(string nextOperation = "")
         {
             await Task.Delay(500).ConfigureAwait(false);
              
@@ -283,7 +283,7 @@ namespace VPNAPP3
 
                 try
                 {
-                    for (int i = 0; i < services.Count; i++)
+                    foreach (int i in Enumerable.Range(0, services.Count))
                     {
                         try
                         {

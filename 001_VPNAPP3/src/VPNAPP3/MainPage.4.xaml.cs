@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using MarcTron.Plugin;
-using MarcTron.Plugin.Controls;
 using Xamarin.Essentials;
 using System.Net.Http;
 using MarcTron.Plugin.Interfaces;

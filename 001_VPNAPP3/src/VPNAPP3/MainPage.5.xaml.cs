@@ -11,6 +11,7 @@ namespace VPNAPP3
         private static bool startTimer = false;
         private static bool checkTokenTimer = false;
         private static bool reconnectVpnTimer = false;
+        private static int _countSeconds = 0;
 
         public static bool IsInForeground { get; set; } = false;
 
@@ -32,6 +33,8 @@ namespace VPNAPP3
         public static string connectionAction { get; set; } = "0";
         public static bool updateFCMToken { get; set; } = false;
         public static string userId { get; set; } = string.Empty;
+        public static System.Net.IPAddress PublicIp { get; set; } = null;
+        public static string NoConnectionDataError { get; set; } = "NCD";
 
         public static int attempts { get; set; } = 0;
         public static bool cancellationRquest { get; set; } = false;

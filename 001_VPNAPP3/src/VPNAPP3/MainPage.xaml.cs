@@ -147,7 +147,7 @@ namespace VPNAPP3
 
             BindingContext = this;
 
-            appURL = "https://service.example";
+            appURL = Preferences.Get("appURL", "https://service.example");
             CrossFirebasePushNotification.Current.Subscribe("all");
             CrossFirebasePushNotification.Current.OnTokenRefresh += Current_OnTokenRefresh;
             CrossFirebasePushNotification.Current.OnNotificationOpened += Current_OnNotificationOpened;

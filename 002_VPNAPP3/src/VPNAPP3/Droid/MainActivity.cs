@@ -13,22 +13,15 @@ using Android.Runtime;
 using Android.Widget;
 using Android.Graphics;
 using Plugin.FirebasePushNotification;
-using VpnHood.Client.ConnectorServices;
 using VpnHood.Client;
 using VpnHood.Client.Device;
-using VpnHood.Common.Utils;
 using VpnHood.Client.Device.Android;
 using Xamarin.Forms.Platform.Android;
-using AndroidX.Core.App;
-using static Xamarin.Essentials.Permissions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using VpnHood.Common;
 using Android.Util;
-using Android.Provider;
-using static Android.Provider.Settings;
 using System.Security.Policy;
-using VpnHood.Client.Exceptions;
 
 namespace VPNAPP3.Droid
 {

@@ -5,6 +5,38 @@ namespace VPNAPP3.Droid
 	public partial class Resource
 	{
 		
+		public partial class Id
+		{
+			
+			// aapt resource value: 0x7f040000
+			public const int splashImageLoading = 2130968576;
+			
+			static Id()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Id()
+			{
+			}
+		}
+		
+		public partial class Layout
+		{
+			
+			// aapt resource value: 0x7f020000
+			public const int splash = 2130837504;
+			
+			static Layout()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Layout()
+			{
+			}
+		}
+		
 		public partial class Styleable
 		{
 			
