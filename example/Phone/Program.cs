@@ -53,7 +53,10 @@ void Command(string command, string argument)
             break;
         case "pick":
             var pick = argument.Split(' ');
-            ((Picker)Find(pick[0])).SelectedIndex = int.Parse(pick[1]);
+            if (Find(pick[0]) is Picker picker)
+                picker.SelectedIndex = int.Parse(pick[1]);
+            else
+                Console.WriteLine($"pick: {pick[0]} is not a picker");
             break;
         case "alert":
             if (!FormsAppCompatActivity.AnswerAlert(argument == "yes"))

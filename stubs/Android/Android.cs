@@ -274,7 +274,7 @@ namespace Android.App
                 activity.OnNewIntent(intent);
                 return;
             }
-            activity = (Activity)System.Activator.CreateInstance(intent.Component);
+            activity = (Activity)Activator.CreateInstance(intent.Component);
             activity.Intent = intent;
             activity.caller = caller;
             activity.requestCode = requestCode;
@@ -339,10 +339,10 @@ namespace Android.App
             FieldInfo[] Fields(string kind) => resource.GetNestedType(kind).GetFields();
             var name = Fields("Layout").First(f => (int)f.GetValue(null) == layoutResID).Name;
             XNamespace android = "http://schemas.android.com/apk/res/android";
-            views = XDocument.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "Resources", "layout", name + ".xml"))
+            views = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Resources", "layout", name + ".xml"))
                 .Descendants().Where(e => e.Attribute(android + "id") != null).Select(e =>
                 {
-                    var view = (View)System.Activator.CreateInstance(typeof(View).Assembly.GetType("Android.Widget." + e.Name.LocalName) ?? typeof(View));
+                    var view = (View)Activator.CreateInstance(typeof(View).Assembly.GetType("Android.Widget." + e.Name.LocalName) ?? typeof(View));
                     var id = e.Attribute(android + "id").Value.Split('/').Last();
                     view.Id = (int)Fields("Id").First(f => f.Name == id).GetValue(null);
                     return view;

@@ -113,7 +113,7 @@ namespace Xamarin.Forms.Platform.Android
         protected void LoadApplication(Application application)
         {
             this.application = application;
-            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) => Looper.MainLooper.Post(() =>
+            MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) => Looper.MainLooper.Run(() =>
             {
                 alerts.Add(alert);
                 Console.WriteLine($"alert: {alert.Title} | {alert.Message} | {alert.Accept} / {alert.Cancel}");
