@@ -9,8 +9,8 @@ public class StartTests
     [Fact]
     public void Start_ShowsTheScheduledRowFirst_ThenTheBackups_ThenTheRest()
     {
-        var now = DateTime.UtcNow.AddHours(2).ToString("HH:mm");
-        var data = Servers([Row("Later", start: now, end: now), Row("Now"), Row("Backup", backup: "Y"), Row("Rest", start: now, end: now)]);
+        var later = DateTime.UtcNow.AddHours(2).ToString("HH:mm");
+        var data = Servers([Row("Later", start: later, end: later), Row("Now"), Row("Backup", backup: "Y"), Row("Rest", start: later, end: later)]);
         data["rows"][1]["servers"] = $"http://127.0.0.1:{data["port"]}/next";
         using var app = new AppRun(data);
 
