@@ -150,8 +150,6 @@ namespace Android.Content
 
         internal Type Component { get; }
 
-        public ActivityFlags Flags { get; private set; }
-
         public Bundle Extras { get; private set; }
 
         public Intent PutExtras(Bundle extras)
@@ -166,11 +164,8 @@ namespace Android.Content
             return this;
         }
 
-        public Intent SetFlags(ActivityFlags flags)
-        {
-            Flags = flags;
-            return this;
-        }
+        /// <summary>The stand-in starts activities by their launch mode alone, so the flags change nothing.</summary>
+        public Intent SetFlags(ActivityFlags flags) => this;
     }
 }
 
