@@ -30,7 +30,12 @@ namespace Xamarin.Essentials
             {
                 var all = Load();
                 all[key] = value;
-                File.WriteAllText(FilePath, JsonConvert.SerializeObject(all, Formatting.Indented));
+                // Written beside it, then put in its place: the app closing mid-write leaves the file whole.
+                File.WriteAllText(FilePath + ".tmp", JsonConvert.SerializeObject(all, Formatting.Indented));
+                if (File.Exists(FilePath))
+                    File.Replace(FilePath + ".tmp", FilePath, null);
+                else
+                    File.Move(FilePath + ".tmp", FilePath);
             }
         }
 
