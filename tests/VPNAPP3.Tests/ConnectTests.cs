@@ -43,12 +43,14 @@ public class ConnectTests
     }
 
     [Fact]
-    public void PickedServer_OnlyItsKeyIsTried()
+    public void PickedServer_OnlyItsKeyIsTried_AndNoneWithoutAPick()
     {
         var data = Servers([Row("A"), Row("Backup", backup: "Y"), Row("C")]);
         using var app = new AppRun(data);
         app.ScreenShows("liname: A, Backup, C");
 
+        app.Send("pick liname -1");
+        app.Send("tap btnServerListTesting");
         app.Send("pick liname 2");
         app.Send("tap btnServerListTesting");
         app.ServersPrint($"vpn {Endpoint(data["rows"][2])}: hello");

@@ -30,6 +30,9 @@ public class PageTests
         app.Preference("msgId", id => id == "k2");
 
         app.Send("open-push Note|Read me|k2");
+        app.Send("open-push Plain|No token|");
+        app.PhonePrints("alert: Plain | No token |  / ادامه");
+        app.Send("alert no");
         app.Send("push |No title|k3");
         app.Send("push Last|One|k4");
         var printed = app.PhonePrints("alert: Last | One");

@@ -23,12 +23,14 @@ public class StartTests
     }
 
     [Fact]
-    public void Start_WithNoWindowHoldingNow_PutsTheLatestWindowFirst()
+    public void Start_WithNoWindowHoldingNow_PutsTheNearestWindowFirst()
     {
-        var early = DateTime.UtcNow.ToString("HH:mm") == "00:00" ? "00:01" : "00:00";
-        using var app = new AppRun(Servers([Row("Early", start: early, end: early), Row("Late", start: "23:59", end: "23:59"), Row("Backup", backup: "Y")]));
+        // Two windows later today (in the day's last hour, two earlier ones).
+        var now = DateTime.UtcNow;
+        string At(int minutes) => now.AddMinutes(now.Hour < 23 ? minutes : -minutes).ToString("HH:mm");
+        using var app = new AppRun(Servers([Row("Far", start: At(40), end: At(40)), Row("Near", start: At(20), end: At(20)), Row("Backup", backup: "Y")]));
 
-        app.ScreenShows("liname: Late, Backup, Early");
+        app.ScreenShows("liname: Near, Backup, Far");
     }
 
     [Fact]

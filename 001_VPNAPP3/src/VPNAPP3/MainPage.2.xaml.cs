@@ -158,7 +158,7 @@ namespace VPNAPP3
             if (e.Data.ContainsKey("title") && e.Data.ContainsKey("message"))
             {
                 string usedmsgToken = Preferences.Get("msgId", string.Empty);
-                string msgToken = e.Data["msgtkn"].ToString();
+                string msgToken = e.Data.ContainsKey("msgtkn") ? e.Data["msgtkn"].ToString() : null;
                 if (usedmsgToken != msgToken)
                 {
                     Device.BeginInvokeOnMainThread(async () =>
@@ -168,7 +168,8 @@ namespace VPNAPP3
                         bool doContinue = await DisplayAlert(e.Data["title"].ToString(), e.Data["message"].ToString(), null, "ادامه");
                         if (!doContinue)
                         {
-                            Preferences.Set("msgId", e.Data["msgtkn"].ToString());
+                            // A message without a token leaves the last saved one in place.
+                            Preferences.Set("msgId", msgToken ?? usedmsgToken);
                         }
                     });
                 }
@@ -256,7 +257,7 @@ namespace VPNAPP3
                         bool doContinue = await DisplayAlert("شما اجازه دسترسی ندارید", "این سرویس فقط برای کاربرهای داخل ایران فعال است This service is only available in Iran ", "Ok", "بستن برنامه");
                         if (doContinue == false || doContinue == true)
                         {
-                            global::System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+                            global::System.Diagnostics.Process.GetCurrentProcess().Kill();
                         }
                     });
                     if (connectionAction == "0")
@@ -276,7 +277,7 @@ namespace VPNAPP3
                     bool doContinue = await DisplayAlert("اتصال ناموفق بود", "متأسفیم، نتوانستیم به سرور متصل شویم", "دوباره امتحان کنید", "بستن برنامه");
                     if (doContinue == false)
                     {
-                        global::System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+                        global::System.Diagnostics.Process.GetCurrentProcess().Kill();
                     }
                     if (doContinue == true)
                     {
@@ -320,7 +321,7 @@ namespace VPNAPP3
                             bool doContinue = await DisplayAlert("شما اجازه دسترسی ندارید", "این سرویس فقط برای کاربرهای داخل ایران فعال است \n This service is only available in Iran ", "Ok", "بستن برنامه");
                             if (doContinue == false || doContinue == true)
                             {
-                                global::System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+                                global::System.Diagnostics.Process.GetCurrentProcess().Kill();
                             }
                         });
                         btnServerListDisconnect_Clicked(new object(), new EventArgs());
@@ -337,7 +338,7 @@ namespace VPNAPP3
                             bool doContinue = await DisplayAlert("اتصال ناموفق بود", "متأسفیم، نتوانستیم به سرور متصل شویم", "دوباره امتحان کنید", "بستن برنامه");
                             if (doContinue == false)
                             {
-                                global::System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+                                global::System.Diagnostics.Process.GetCurrentProcess().Kill();
                             }
                             if (doContinue == true)
                             {
@@ -697,7 +698,7 @@ namespace VPNAPP3
                                                 bool stayOpen = await DisplayAlert("برنامه نیاز به به روز رسانی دارد", "این نسخه از اپلیکیشن  منسوخ شده است. لطفا اپلیکیشن را به به روز کنید", null, "بستن برنامه");
                                                 if (stayOpen == false)
                                                 {
-                                                    global::System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+                                                    global::System.Diagnostics.Process.GetCurrentProcess().Kill();
                                                 }
 
 
@@ -747,6 +748,12 @@ namespace VPNAPP3
             }
             catch (Exception epx)
             {
+                showSystemError("get_connection", "140");
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    btnOption3.Text = "اتصال";
+                    btnOption3.IsEnabled = true;
+                });
             }
         }
 
@@ -837,6 +844,7 @@ namespace VPNAPP3
             }
             catch (Exception eipx)
             {
+                showSystemError("update_user_usage", "150");
             }
 
         }

@@ -45,7 +45,7 @@ namespace VPNAPP3
                         });
                         var res = await postJob("update_connection_count_" + operation, parameters);
 
-                        if (res == "E" || (res == "CE" && res == ""))
+                        if (res == "E" || res == "CE" || res == "")
                         {
                             showSystemError("update_connection_count_" + operation, "110");
                         }
@@ -75,7 +75,7 @@ namespace VPNAPP3
             }
             catch (Exception ex)
             {
-
+                showSystemError("update_connection_count_" + operation, "160");
             }
         }
         /// <summary>
@@ -310,8 +310,8 @@ namespace VPNAPP3
 
                                     // Only rows with backup='N' take part in the schedule. The
                                     // first row whose window contains the current time wins
-                                    // outright; otherwise the row with the smallest signed
-                                    // difference to a start or end time is kept.
+                                    // outright; otherwise the row whose start or end time is
+                                    // nearest to the current time, before or after it, is kept.
                                     foreach (DataRow row in tmp.Rows)
                                     {
                                         DateTime startTime = DateTime.Parse(row["StartTime"].ToString());
@@ -323,19 +323,17 @@ namespace VPNAPP3
                                             break;
                                         }
 
-                                        // The difference is signed, so a window that starts later
-                                        // today gives a negative span and beats any window already
-                                        // passed. With the time at 10:00, a window starting at
-                                        // 12:00 gives -2h, which is smaller than the +1h from one
-                                        // that ended at 09:00.
-                                        TimeSpan startTimeDifference = currentDateTime - startTime;
+                                        // The difference is taken without its sign. With the time
+                                        // at 10:00, a window starting at 12:00 gives 2h, so one
+                                        // that ended at 09:00 (1h) is nearer.
+                                        TimeSpan startTimeDifference = (currentDateTime - startTime).Duration();
                                         if (startTimeDifference < closestTimeDifference)
                                         {
                                             closestTimeDifference = startTimeDifference;
                                             closestRow = row;
                                         }
 
-                                        TimeSpan endTimeDifference = currentDateTime - endTime;
+                                        TimeSpan endTimeDifference = (currentDateTime - endTime).Duration();
                                         if (endTimeDifference < closestTimeDifference)
                                         {
                                             closestTimeDifference = endTimeDifference;
@@ -412,7 +410,7 @@ namespace VPNAPP3
                                 bool bypass = await DisplayAlert("اتصال ناموفق بود", "متأسفیم، نتوانستیم به سرور متصل شویم", "دوباره امتحان کنید", "بستن برنامه");
                                 if (!bypass)
                                 {
-                                    Process.GetCurrentProcess().CloseMainWindow();
+                                    Process.GetCurrentProcess().Kill();
                                 }
                                 if (bypass)
                                 {
@@ -434,7 +432,7 @@ namespace VPNAPP3
 
                     if (!bypass)
                     {
-                        System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+                        System.Diagnostics.Process.GetCurrentProcess().Kill();
                     }
                     else
                     {
@@ -529,7 +527,7 @@ namespace VPNAPP3
             tokenSource.Cancel();
             tokenSource = new CancellationTokenSource();
             dic_connectionInfo.Clear();
-            if (dtServersConnectionList.Rows.Count > 0)
+            if (dtServersConnectionList.Rows.Count > 0 && liname.SelectedIndex >= 0)
             {
                 autoSelectServer = "N";
                 string appname = dtServersConnectionList.Rows[liname.SelectedIndex]["access_key"].ToString();
@@ -606,7 +604,7 @@ namespace VPNAPP3
                             bool bypass = await DisplayAlert("برنامه نیاز به به روز رسانی دارد", "این نسخه از اپلیکیشن  منسوخ شده است. لطفا اپلیکیشن را به به روز کنید", null, "بستن برنامه");
                             if (!bypass)
                             {
-                                Process.GetCurrentProcess().CloseMainWindow();
+                                Process.GetCurrentProcess().Kill();
                             }
                         });
                     }
@@ -677,7 +675,7 @@ namespace VPNAPP3
 
                     if (!bypass)
                     {
-                        System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+                        System.Diagnostics.Process.GetCurrentProcess().Kill();
                     }
                     else
                     {
@@ -800,7 +798,7 @@ namespace VPNAPP3
             adLoaded = false;
             Preferences.Set("adLoaded", "N");
             lst_watchedAdTimes.Clear();
-            currentUsuageMB = 0;
+            currentUsuageMB = -1;
             attemptedConnections = 0;
             autoSelectServer = string.Empty;
             approvedConnectionIndex = string.Empty;

@@ -28,7 +28,7 @@ namespace VPNAPP3
         public static string approvedConnectionIndex { get; set; } = string.Empty;
         public static int attemptedConnections { get; set; } = 0;
         public static string approvedConnectionIPAddress { get; set; } = string.Empty;
-        public static double currentUsuageMB = 0;
+        public static double currentUsuageMB = -1;
         public static string autoSelectServer { get; set; } = string.Empty;
         public static string connectionAction { get; set; } = "0";
         public static bool updateFCMToken { get; set; } = false;

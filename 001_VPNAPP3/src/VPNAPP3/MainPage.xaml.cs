@@ -207,7 +207,7 @@ namespace VPNAPP3
                         }
                         if (arg[1].ToString() == "Connected")
                         {
-                            imgLogoConnecting.IsVisible = true;
+                            imgLogoConnected.IsVisible = true;
                             btnDisconnect.IsVisible = true;
                         }
                     });
@@ -322,7 +322,7 @@ namespace VPNAPP3
                                 {
                                     if (await DisplayAlert("برنامه نیاز به به روز رسانی دارد", "این نسخه از اپلیکیشن  منسوخ شده است. لطفا اپلیکیشن را به به روز کنید", null, "بستن برنامه") == false)
                                     {
-                                        Process.GetCurrentProcess().CloseMainWindow();
+                                        Process.GetCurrentProcess().Kill();
                                     }
                                 }
                                 // Manual extension is disabled either by the server setting or by
@@ -437,7 +437,7 @@ namespace VPNAPP3
                         {
                             resetVPNSessionTimeoutCountDown(true);
                             startTimer = true;
-                            currentUsuageMB = 0;
+                            currentUsuageMB = -1;
                             getConnectionInfo(null);
                             Device.StartTimer(TimeSpan.FromSeconds(10), () =>
                             {
@@ -636,11 +636,10 @@ namespace VPNAPP3
                                 // division is between integers, but the second is by 1024.0, so
                                 // only whole kilobytes are lost.
                                 double sessionUsageInMB = (arg[2] + arg[3]) / 1024 / 1024.0;
-                                // A zero cached value makes the daily total reload from the stored
-                                // preference. Any session that has used nothing yet therefore
-                                // always rereads "usage". The total written back below then
-                                // becomes the next starting value.
-                                if (currentUsuageMB == 0) currentUsuageMB = double.Parse(Preferences.Get("usage", "0").ToString());
+                                // A negative cached value makes the daily total reload from the
+                                // stored preference once a session, and the session's bytes are
+                                // added to that starting value on every tick.
+                                if (currentUsuageMB < 0) currentUsuageMB = double.Parse(Preferences.Get("usage", "0").ToString());
                                 double totalUsageInMB = currentUsuageMB + sessionUsageInMB;
                                 Preferences.Set("usage", totalUsageInMB.ToString());
                                 // The percentage is based on the max_usage of the row whose index
@@ -695,7 +694,7 @@ namespace VPNAPP3
                                     sendSessionAlertLimit(((int)countdownAct.TotalMinutes).ToString());
                                     // Everything after this await resumes off the UI thread
                                     // because of ConfigureAwait(false). This is why only Vibration
-                                    // calls and no view updates follow it.
+                                    // calls follow it, and the view update below is posted back.
                                     await Task.Delay(2000).ConfigureAwait(false);
                                     try
                                     {
@@ -725,7 +724,7 @@ namespace VPNAPP3
                                 // second polling timer, because that timer returns this flag.
                                 if (totalUsagePercentage >= 100)
                                 {
-                                    BtnExtendDuration.IsVisible = false;
+                                    Device.BeginInvokeOnMainThread(() => BtnExtendDuration.IsVisible = false);
                                     btnServerListDisconnect_Clicked(new object(), new EventArgs());
                                     startTimer = false;
                                 }

@@ -14,6 +14,7 @@ namespace VPNAPP3
     {
         private int watchAdsWaitingSeconds;
         private string viewingOperation = string.Empty;
+        private bool dismissed;
 
         public PopupPLayAds(string timeout, string operation, int extendSessionWatchAdWaitingSeconds, List<DateTime> lst_watchedAdTimes)
         {
@@ -83,6 +84,9 @@ namespace VPNAPP3
                     // limit.
                     Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                     {
+                        // Closing the popup another way stops the timer too.
+                        if (dismissed)
+                            return false;
                         this.btn_watch_Ad.Text = timoutSeconds-- + " بارگذاری..";
                         this.btn_watch_Ad.TextColor = Color.FromHex("#ffff");
 
@@ -117,6 +121,7 @@ namespace VPNAPP3
 
         private void Popup_Dismissed(object sender, PopupDismissedEventArgs e)
         {
+            dismissed = true;
         }
     }
 }

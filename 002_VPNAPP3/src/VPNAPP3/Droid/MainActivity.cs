@@ -157,8 +157,8 @@ namespace VPNAPP3.Droid
             });
             MessagingCenter.Subscribe<object, List<string>>(this, "connectvpn_0", async (sender, arg) =>
             {
-                // if tokensource was cancelled and IsconnectingOrconnected then disconnect
-                if(tokenSource.IsCancellationRequested && IsConnectingOrConnected){
+                // if IsconnectingOrconnected then disconnect
+                if(IsConnectingOrConnected){
                     Disconnect();
                 }
                 
@@ -364,9 +364,8 @@ namespace VPNAPP3.Droid
                         if (c != null && c.Length > 0)
                         {
                             tcptimeouttime = int.Parse(c[1].ToString());
-                            // Apps are applied only when the app part contains a comma; a lone id
-                            // is not applied.
-                            if (!string.IsNullOrEmpty(allowedApps) && c[0].Contains(","))
+                            // Apps are applied whenever the app part is not empty, a lone id too.
+                            if (!string.IsNullOrEmpty(allowedApps) && !string.IsNullOrEmpty(c[0]))
                             {
                                 var _allowedApps = c[0].Split(',');
                                 if (_allowedApps != null && _allowedApps.Length > 0)
