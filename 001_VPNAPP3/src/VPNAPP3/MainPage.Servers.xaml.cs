@@ -32,16 +32,16 @@ namespace VPNAPP3
             {
                 if (dtResult != null && dtResult.Rows.Count > 0)
                 {
-                    string FToken = dtResult.Rows[0]["id"].ToString();
-                    string Tokenid = Preferences.Get("nt", string.Empty);
+                    string connectionId = dtResult.Rows[0]["id"].ToString();
+                    string userToken = Preferences.Get("nt", string.Empty);
                     // Without a saved push token ("nt"), the server is not told about the
                     // connection. The device is registered as a user instead.
-                    if (!string.IsNullOrEmpty(Tokenid))
+                    if (!string.IsNullOrEmpty(userToken))
                     {
                         var parameters = new FormUrlEncodedContent(new[]
                         {
-                            new KeyValuePair<string, string>("Token", Encrypt(Tokenid)),
-                            new KeyValuePair<string, string>("AToken", Encrypt(FToken))
+                            new KeyValuePair<string, string>("Token", Encrypt(userToken)),
+                            new KeyValuePair<string, string>("AToken", Encrypt(connectionId))
                         });
                         var res = await postJob("update_connection_count_" + operation, parameters);
 
@@ -530,10 +530,10 @@ namespace VPNAPP3
             if (dtServersConnectionList.Rows.Count > 0 && liname.SelectedIndex >= 0)
             {
                 autoSelectServer = "N";
-                string appname = dtServersConnectionList.Rows[liname.SelectedIndex]["access_key"].ToString();
+                string access_key = dtServersConnectionList.Rows[liname.SelectedIndex]["access_key"].ToString();
                 string whitelist_apps_perform = dtServersConnectionList.Rows[liname.SelectedIndex]["whitelist_apps_perform"].ToString();
                 string whitelist_apps = dtServersConnectionList.Rows[liname.SelectedIndex]["whitelist_apps"].ToString();
-                string server = dtServersConnectionList.Rows[liname.SelectedIndex]["express"].ToString();
+                string express_timeout = dtServersConnectionList.Rows[liname.SelectedIndex]["express"].ToString();
                 string analogue = dtServersConnectionList.Rows[liname.SelectedIndex]["analogue"].ToString();
                 string timeout = "30";
                 if (connectionTimeoutOperation == "N")
@@ -542,7 +542,7 @@ namespace VPNAPP3
                 }
                 if (connectionTimeoutOperation == "E")
                 {
-                    timeout = server;
+                    timeout = express_timeout;
                 }
 
                 if (whitelist_apps_perform == "N")
@@ -551,7 +551,7 @@ namespace VPNAPP3
                 }
                 // Each entry maps an access_key to "whitelist|timeout". With the whitelist turned
                 // off, the value starts with '|', for example "|30".
-                dic_connectionInfo.Add(appname, whitelist_apps + '|' + timeout);
+                dic_connectionInfo.Add(access_key, whitelist_apps + '|' + timeout);
                 MessagingCenter.Send<object, Dictionary<string, string>>(this, "connectvpn_testing", dic_connectionInfo);
             }
         }
@@ -619,7 +619,7 @@ namespace VPNAPP3
                         // access_key would make Add throw.
                         foreach (DataRow row in dtServersConnectionList.Rows)
                         {
-                            string appname = row["access_key"].ToString();
+                            string access_key = row["access_key"].ToString();
                             string whitelist_apps_perform = row["whitelist_apps_perform"].ToString();
                             string whitelist_apps = row["whitelist_apps"].ToString();
                             string express_timeout = row["express"].ToString();
@@ -638,7 +638,7 @@ namespace VPNAPP3
                             {
                                 whitelist_apps = string.Empty;
                             }
-                            dic_connectionInfo.Add(appname, whitelist_apps + '|' + timeout_custom);
+                            dic_connectionInfo.Add(access_key, whitelist_apps + '|' + timeout_custom);
                         }
 
 
@@ -798,7 +798,7 @@ namespace VPNAPP3
             adLoaded = false;
             Preferences.Set("adLoaded", "N");
             lst_watchedAdTimes.Clear();
-            currentUsuageMB = -1;
+            currentUsageMB = -1;
             attemptedConnections = 0;
             autoSelectServer = string.Empty;
             approvedConnectionIndex = string.Empty;

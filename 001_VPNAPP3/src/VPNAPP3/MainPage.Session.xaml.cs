@@ -290,7 +290,7 @@ namespace VPNAPP3
         /// <summary>
         /// "R" resets the countdown and "E" reopens the extend popup. Any other value does nothing.
         /// </summary>
-        protected async Task checkingVPNSessionTimeoutCountDown(string operaiotn, string popupOperation="")
+        protected async Task checkingVPNSessionTimeoutCountDown(string operation, string popupOperation="")
     {
 
             TimeSpan ts = vpnSessionTimeoutCountDown - DateTime.UtcNow;
@@ -309,12 +309,12 @@ namespace VPNAPP3
             // or more neither operation runs.
             if (percentage < 100)
             {
-                if (operaiotn == "R")
+                if (operation == "R")
                 {
                     resetVPNSessionTimeoutCountDown(false);
                 }
 
-                if (operaiotn == "E")
+                if (operation == "E")
                 {
                     // "E" reopens the extend popup on the main thread, passing on the same popup
                     // operation.

@@ -28,7 +28,7 @@ namespace VPNAPP3
         public static string approvedConnectionIndex { get; set; } = string.Empty;
         public static int attemptedConnections { get; set; } = 0;
         public static string approvedConnectionIPAddress { get; set; } = string.Empty;
-        public static double currentUsuageMB = -1;
+        public static double currentUsageMB = -1;
         public static string autoSelectServer { get; set; } = string.Empty;
         public static string connectionAction { get; set; } = "0";
         public static bool updateFCMToken { get; set; } = false;
@@ -37,7 +37,7 @@ namespace VPNAPP3
         public static string NoConnectionDataError { get; set; } = "NCD";
 
         public static int attempts { get; set; } = 0;
-        public static bool cancellationRquest { get; set; } = false;
+        public static bool cancellationRequest { get; set; } = false;
         public static bool checkTimerConnecting { get; set; } = false;
         public static string connectionTimeoutOperation { get; set; } = string.Empty;
         public static bool rewardGained { get; set; } = false;
@@ -86,7 +86,7 @@ namespace VPNAPP3
                 // Must be set before the timer starts, because the first tick returns this flag
                 // and a false value would stop the timer at once.
                 checkTimerLoadingAd = true;
-                int timoutSeconds = 30;
+                int timeoutSeconds = 30;
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -96,21 +96,21 @@ namespace VPNAPP3
                     Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                     {
                         //display the timer on the button
-                        timoutSeconds--;
+                        timeoutSeconds--;
                         if (popupOperation == "ME")
                         {
-                            btnExtendSessionManually.Text = $"{timoutSeconds.ToString()} بارگذاری....";
+                            btnExtendSessionManually.Text = $"{timeoutSeconds.ToString()} بارگذاری....";
                         }
                         else
                         {
-                            BtnExtendDuration.Text = $"{timoutSeconds.ToString()} بارگذاری....";
+                            BtnExtendDuration.Text = $"{timeoutSeconds.ToString()} بارگذاری....";
                         }
-                        if (timoutSeconds == 0)
+                        if (timeoutSeconds == 0)
                         {
                             // The countdown shown on the button wraps from 0 back to 30 and keeps
                             // running; reaching zero does not cancel the ad load or stop the
                             // timer.
-                            timoutSeconds = 30;
+                            timeoutSeconds = 30;
                         }
                         // adLoaded is only read here, so the timer runs until other code sets it.
                         // While it stays false, the button keeps counting and remains disabled.

@@ -220,7 +220,7 @@ namespace VPNAPP3
 
         public async Task getCountry()
         {
-            String lstSupportedCountry = String.Empty;
+            String country = String.Empty;
             if (PublicIp != null)
             {
                 var contentCountry = new FormUrlEncodedContent(new[]
@@ -228,12 +228,12 @@ namespace VPNAPP3
                        new KeyValuePair<string, string>("Token", Encrypt(PublicIp.ToString()))
                     });
 
-                lstSupportedCountry = await postJob("country", contentCountry);
+                country = await postJob("country", contentCountry);
             }
 
-            if (lstSupportedCountry != "E" && lstSupportedCountry != "CE" || lstSupportedCountry == "")
+            if (country != "E" && country != "CE" || country == "")
             {
-                if (lstSupportedCountry == "MY" || lstSupportedCountry == "IR" || lstSupportedCountry == "AU" || lstSupportedCountry == "")
+                if (country == "MY" || country == "IR" || country == "AU" || country == "")
                 {
 
 
@@ -302,19 +302,19 @@ namespace VPNAPP3
             await Task.Delay(500).ConfigureAwait(false);
             if (!tokenSource.IsCancellationRequested)
             {
-                string lstSupportedCountry = string.Empty;
+                string country = string.Empty;
                 var contentCountry = new FormUrlEncodedContent(new[]
                     {
                     new KeyValuePair<string, string>("Token", Encrypt(approvedConnectionIPAddress.ToString()))
                     });
-                lstSupportedCountry = await postJob("country", contentCountry);
+                country = await postJob("country", contentCountry);
 
                 List<string> allowedCountries = new List<string>();
                 allowedCountries = dtServersConnectionList.Rows[0]["allowed_countries"].ToString().Split(',').ToList();
-                if (lstSupportedCountry != "E" && lstSupportedCountry != "CE")
+                if (country != "E" && country != "CE")
                 {
 
-                    if (!allowedCountries.Contains(lstSupportedCountry))
+                    if (!allowedCountries.Contains(country))
                     {
                         Device.BeginInvokeOnMainThread(async () =>
                         {
@@ -420,7 +420,7 @@ namespace VPNAPP3
 
 
         }
-        protected async Task<String> postJobConenction()
+        protected async Task<String> postJobConnection()
         {
             string myResponse = String.Empty;
             try
@@ -531,7 +531,7 @@ namespace VPNAPP3
             lstConnection.Clear();
             _countSeconds = 0;
             connectionAction = "0";
-            cancellationRquest = true;
+            cancellationRequest = true;
             showLayoutOperation("D");
 
         }
@@ -547,7 +547,7 @@ namespace VPNAPP3
                 showLayoutOperation("CO");
                 if (connectionAction == "0")
                 {
-                    cancellationRquest = false;
+                    cancellationRequest = false;
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         btnOption3.Text = "در حال بررسی اتصال...";
@@ -556,7 +556,7 @@ namespace VPNAPP3
                     String connection = "vh://ACCESS_KEY_PLACEHOLDER";
                     try
                     {
-                        string connectionResp = await postJobConenction();
+                        string connectionResp = await postJobConnection();
 
                         if (connectionResp.Contains("[xo]") && connectionResp.Contains("[xm]") && connectionResp.Contains("[xa]") && connectionResp.Contains("[pb]"))
                         {
@@ -597,7 +597,7 @@ namespace VPNAPP3
                         lblConenctionProgressPercentage.Text = "30%";
                     });
                 }
-                if (connectionAction == "1" && lstApprovedConnections.Count == 1 && lstApprovedConnections.Contains("0") && !cancellationRquest)
+                if (connectionAction == "1" && lstApprovedConnections.Count == 1 && lstApprovedConnections.Contains("0") && !cancellationRequest)
                 {
                     if (dtResult != null)
                     {
@@ -805,11 +805,11 @@ namespace VPNAPP3
                                 String decryptUploadResponse = Decrypt(upload);
                                 if (!String.IsNullOrEmpty(decryptUploadResponse))
                                 {
-                                    var currentUsuageMB = Double.Parse(decryptUploadResponse);
+                                    var serverUsageMB = Double.Parse(decryptUploadResponse);
 
                                     Device.BeginInvokeOnMainThread(async () =>
                                     {
-                                        var usagePercentageValue = (currentUsuageMB * 100) / limit;
+                                        var usagePercentageValue = (serverUsageMB * 100) / limit;
                                         if (usagePercentageValue >= 100)
                                         {
                                             startTimer = false;
@@ -824,7 +824,7 @@ namespace VPNAPP3
                                         }
                                         usagePercentageValue = usagePercentageValue * 0.01;
                                         usagePercentage.ProgressTo(usagePercentageValue, 500, Easing.Linear);
-                                        lblTotalUsage.Text = (Math.Round(currentUsuageMB, 2)).ToString() + " - " + limit.ToString() + "MB";
+                                        lblTotalUsage.Text = (Math.Round(serverUsageMB, 2)).ToString() + " - " + limit.ToString() + "MB";
                                     });
                                 }// try to decrypt usage
                                 else

@@ -370,28 +370,28 @@ namespace VPNAPP3
                         // would otherwise start overlapping timers that each decrement the count.
                         if (checkTimerConnecting == false)
                         {
-                            int timoutSeconds = 30;
+                            int timeoutSeconds = 30;
                             // The per-server timeout comes from the first row's analogue or
                             // express column, depending on the mode. It stays 30 seconds only when
                             // the mode is neither.
-                            if (connectionTimeoutOperation == "N") { timoutSeconds = int.Parse(dtServersConnectionList.Rows[0]["analogue"].ToString()); }
-                            if (connectionTimeoutOperation == "E") { timoutSeconds = int.Parse(dtServersConnectionList.Rows[0]["express"].ToString()); }
+                            if (connectionTimeoutOperation == "N") { timeoutSeconds = int.Parse(dtServersConnectionList.Rows[0]["analogue"].ToString()); }
+                            if (connectionTimeoutOperation == "E") { timeoutSeconds = int.Parse(dtServersConnectionList.Rows[0]["express"].ToString()); }
                             checkTimerConnecting = true;
                             Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                             {
-                                timoutSeconds--;
+                                timeoutSeconds--;
                                 // The timer closure captured the status list from the message that
                                 // started it. It does not see later messages, so the Connected and
                                 // Disconnected branches react only if that list itself changes.
                                 if (arg[1].ToString() == "Connecting" && checkTimerConnecting == true)
                                 {
-                                    if (timoutSeconds == 0)
+                                    if (timeoutSeconds == 0)
                                     {
                                         lblConnectionStatus.Text = " تغییر سرور...";
                                     }
                                     else
                                     {
-                                        lblConnectionStatus.Text = " در حال اتصال (" + timoutSeconds.ToString() + ")...";
+                                        lblConnectionStatus.Text = " در حال اتصال (" + timeoutSeconds.ToString() + ")...";
                                     }
                                 }
                                 else if (arg[1].ToString() == "Connected")
@@ -404,7 +404,7 @@ namespace VPNAPP3
                                 }
                                 // Returning false at zero ends the timer. Resetting the flag also
                                 // lets the next Connecting message start a fresh countdown.
-                                if (timoutSeconds == 0)
+                                if (timeoutSeconds == 0)
                                 {
                                     checkTimerConnecting = false;
                                 }
@@ -437,7 +437,7 @@ namespace VPNAPP3
                         {
                             resetVPNSessionTimeoutCountDown(true);
                             startTimer = true;
-                            currentUsuageMB = -1;
+                            currentUsageMB = -1;
                             getConnectionInfo(null);
                             Device.StartTimer(TimeSpan.FromSeconds(10), () =>
                             {
@@ -622,7 +622,7 @@ namespace VPNAPP3
                                     {
                                         Preferences.Set("first_use", DateTime.UtcNow.ToString());
                                         Preferences.Set("usage", "0");
-                                        currentUsuageMB = 0;
+                                        currentUsageMB = 0;
                                     }
                                 }
                                 else
@@ -639,8 +639,8 @@ namespace VPNAPP3
                                 // A negative cached value makes the daily total reload from the
                                 // stored preference once a session, and the session's bytes are
                                 // added to that starting value on every tick.
-                                if (currentUsuageMB < 0) currentUsuageMB = double.Parse(Preferences.Get("usage", "0").ToString());
-                                double totalUsageInMB = currentUsuageMB + sessionUsageInMB;
+                                if (currentUsageMB < 0) currentUsageMB = double.Parse(Preferences.Get("usage", "0").ToString());
+                                double totalUsageInMB = currentUsageMB + sessionUsageInMB;
                                 Preferences.Set("usage", totalUsageInMB.ToString());
                                 // The percentage is based on the max_usage of the row whose index
                                 // came from ConnectionTestApprovedConnectionIndex. For example,
@@ -667,8 +667,8 @@ namespace VPNAPP3
                                 TimeSpan countdownAct = vpnSessionTimeoutCountDown - DateTime.UtcNow;
                                 // The duration is in minutes. It is converted to milliseconds so
                                 // it matches TotalMilliseconds of the remaining time.
-                                Int64 timeInvteval = vpnSessionDuration * 60 * 1000;
-                                totalUsagePercentage = (countdownAct.TotalMilliseconds * 100) / (timeInvteval);
+                                Int64 timeInterval = vpnSessionDuration * 60 * 1000;
+                                totalUsagePercentage = (countdownAct.TotalMilliseconds * 100) / (timeInterval);
                                 totalUsagePercentage = 100 - totalUsagePercentage;
                                 string sessionCounter = string.Empty;
                                 if (countdownAct.TotalMinutes < 2)

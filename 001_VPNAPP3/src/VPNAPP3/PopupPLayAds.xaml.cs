@@ -70,12 +70,12 @@ namespace VPNAPP3
                 // "adLoaded".
                 Preferences.Set("requestToDisplayAd", "Y");
 
-                bool checkTimerConnecting = true;
+                bool checkTimerLoadingAd = true;
                 // Zero means no wait time was given, so 30 seconds is used instead.
                 if (watchAdsWaitingSeconds == 0)
                     watchAdsWaitingSeconds = 30;
 
-                int timoutSeconds = watchAdsWaitingSeconds;
+                int timeoutSeconds = watchAdsWaitingSeconds;
                 btn_watch_Ad.IsEnabled = false;
                 Device.BeginInvokeOnMainThread(async () =>
                 {
@@ -87,26 +87,26 @@ namespace VPNAPP3
                         // Closing the popup another way stops the timer too.
                         if (dismissed)
                             return false;
-                        this.btn_watch_Ad.Text = timoutSeconds-- + " بارگذاری..";
+                        this.btn_watch_Ad.Text = timeoutSeconds-- + " بارگذاری..";
                         this.btn_watch_Ad.TextColor = Color.FromHex("#ffff");
 
                         string adLoadedStatus = Preferences.Get("adLoaded", "N");
                         // The countdown only restarts from the full wait time when it reaches
                         // zero; it never closes the popup. With 30 seconds it shows 30 down to 1,
                         // then 30 again.
-                        if (timoutSeconds == 0)
-                            timoutSeconds = watchAdsWaitingSeconds;
+                        if (timeoutSeconds == 0)
+                            timeoutSeconds = watchAdsWaitingSeconds;
                         if (adLoadedStatus == "Y" || adLoadedStatus == "E")
                         {
                             // The ad request flag is cleared before dismissing, and returning
                             // false stops the timer so Dismiss runs only once.
                             Preferences.Set("requestToDisplayAd", "N");
-                            checkTimerConnecting = false;
+                            checkTimerLoadingAd = false;
                             btn_watch_Ad.IsEnabled = true;
                             this.Dismiss(adLoadedStatus);
                         }
 
-                        return checkTimerConnecting;
+                        return checkTimerLoadingAd;
                     });
                 });
             }

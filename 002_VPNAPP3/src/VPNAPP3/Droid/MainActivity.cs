@@ -48,7 +48,7 @@ namespace VPNAPP3.Droid
         /// </summary>
         public static bool reconnectingConnection { get; set; } = false;
         public static string connectionStatus { get; set; } = "";
-        public static bool cancellationRquest { get; set; } = false;
+        public static bool cancellationRequest { get; set; } = false;
         private static readonly AndroidDevice Device = new AndroidDevice();
         /// <summary>
         /// Layout from the screens: [0] access key, [1] "Y" enables split tunnelling, [2]
@@ -110,7 +110,7 @@ namespace VPNAPP3.Droid
 	            {
 	                connectionInfo = arg;
 	                connectionAction = "1";
-					cancellationRquest = false;
+					cancellationRequest = false;
 	                // The previous capture is released before ConnectTask_new creates a new one.
 	                if (packetCapture != null)
 	                {
@@ -144,7 +144,7 @@ namespace VPNAPP3.Droid
             	tokenSource.Cancel();
                 connectionInfo = arg;
                 connectionAction = "0";
-                cancellationRquest = true;
+                cancellationRequest = true;
 				if (packetCapture != null)
 				{
 				    packetCapture.StopCapture();
@@ -169,7 +169,7 @@ namespace VPNAPP3.Droid
                 tokenSource = new CancellationTokenSource();
                 connectionInfo = arg;
                 connectionAction = "0";
-				cancellationRquest = false;
+				cancellationRequest = false;
 
 				// Gives the previous attempt time to see its cancelled token before the new one
 				// starts.
@@ -238,7 +238,7 @@ namespace VPNAPP3.Droid
             _ = Task.Run(ConnectTask);
         }
         /// <summary>
-        /// Retry loop. It stops on a cancelled token or when cancellationRquest is set, and sends
+        /// Retry loop. It stops on a cancelled token or when cancellationRequest is set, and sends
         /// close_vpn_connection "0" on every exit except a successful connect and the toggle-off
         /// below. Each failure sends "reconnect_vpn" with [message, stack trace, full text], then
         /// waits 3 s.
@@ -254,7 +254,7 @@ namespace VPNAPP3.Droid
                 }
                     
 
-                if (cancellationRquest)
+                if (cancellationRequest)
                 {
                     Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "close_vpn_connection", "0");
             		return;
@@ -314,14 +314,14 @@ namespace VPNAPP3.Droid
                 catch (Exception ex)
                 {
     				System.Console.WriteLine(ex.Message);
-    				List<string> sample = new List<string>();
-    				sample.Add(ex.Message);
-    				sample.Add(ex.StackTrace);
-    				sample.Add(ex.ToString());
-                    Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "reconnect_vpn", sample);
+    				List<string> error = new List<string>();
+    				error.Add(ex.Message);
+    				error.Add(ex.StackTrace);
+    				error.Add(ex.ToString());
+                    Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "reconnect_vpn", error);
                     await Task.Delay(3000).ConfigureAwait(false);
                 }
-            } while (!cancellationRquest);
+            } while (!cancellationRequest);
             Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "close_vpn_connection", "0");
         }
         /// <summary>
@@ -337,7 +337,7 @@ namespace VPNAPP3.Droid
 
                 KeyValuePair<string, string> keyValue = dic_connectionInfo.ElementAt(i);
                 string accessKey = keyValue.Key;
-                string allowedApps = keyValue.Value;
+                string appsAndTimeout = keyValue.Value;
 
                 int tcptimeouttime = 30;
                 try
@@ -355,28 +355,28 @@ namespace VPNAPP3.Droid
                     accessKey = accessKey;
                     Token token = Token.FromAccessKey(accessKey);
 
-                    IPacketCapture pp = await Device.CreatePacketCapture();
+                    IPacketCapture capture = await Device.CreatePacketCapture();
                     // With no '|', the default 30 s timeout applies and no app filter is set. A
                     // non-numeric timeout makes int.Parse throw, and that server counts as failed.
-                    if (allowedApps.Contains("|"))
+                    if (appsAndTimeout.Contains("|"))
                     {
-                        var c = allowedApps.Split('|');
-                        if (c != null && c.Length > 0)
+                        var parts = appsAndTimeout.Split('|');
+                        if (parts != null && parts.Length > 0)
                         {
-                            tcptimeouttime = int.Parse(c[1].ToString());
+                            tcptimeouttime = int.Parse(parts[1].ToString());
                             // Apps are applied whenever the app part is not empty, a lone id too.
-                            if (!string.IsNullOrEmpty(allowedApps) && !string.IsNullOrEmpty(c[0]))
+                            if (!string.IsNullOrEmpty(appsAndTimeout) && !string.IsNullOrEmpty(parts[0]))
                             {
-                                var _allowedApps = c[0].Split(',');
-                                if (_allowedApps != null && _allowedApps.Length > 0)
+                                var allowedApps = parts[0].Split(',');
+                                if (allowedApps != null && allowedApps.Length > 0)
                                 {
-                                    pp.IncludeApps = _allowedApps;
+                                    capture.IncludeApps = allowedApps;
                                 }
                             }
                         }
                     }
 
-                    _vpnHoodClient = new VpnHoodClient(pp, clientId, token, new ClientOptions());
+                    _vpnHoodClient = new VpnHoodClient(capture, clientId, token, new ClientOptions());
                     _vpnHoodClient.StateChanged += (sender, e) => UpdateUi();
                     _vpnHoodClient.TcpTimeout = TimeSpan.FromSeconds(tcptimeouttime);
                     await _vpnHoodClient.Connect();
@@ -433,12 +433,12 @@ namespace VPNAPP3.Droid
                 {
                     if (_vpnHoodClient.State == ClientState.Connected)
                     {
-                        List<long> sample = new List<long>();
-                        sample.Add(0L);
-                        sample.Add(0L);
-                        sample.Add(_vpnHoodClient.SessionTraffic.Sent);
-                        sample.Add(_vpnHoodClient.SessionTraffic.Received);
-                        Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "ConnectionInfo", sample);
+                        List<long> traffic = new List<long>();
+                        traffic.Add(0L);
+                        traffic.Add(0L);
+                        traffic.Add(_vpnHoodClient.SessionTraffic.Sent);
+                        traffic.Add(_vpnHoodClient.SessionTraffic.Received);
+                        Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "ConnectionInfo", traffic);
                     }
                 }
             }
@@ -449,32 +449,32 @@ namespace VPNAPP3.Droid
         /// </summary>
         void UpdateUi()
         {
-        	List<string> sample = new List<string>();
+        	List<string> status = new List<string>();
             if (_vpnHoodClient == null || _vpnHoodClient.State == ClientState.None || _vpnHoodClient.State == ClientState.Disposed)
             {
             	if (connectionStatus == "D" || connectionStatus == string.Empty)  // disconnect pressed
                 {
-                	sample.Add("Connect");
-                    sample.Add("Disconnected");
-                    Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "ConnectionTestStatusList", sample);
+                	status.Add("Connect");
+                    status.Add("Disconnected");
+                    Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "ConnectionTestStatusList", status);
 
                 } 
             }
 
             if (_vpnHoodClient != null && _vpnHoodClient.State == ClientState.Connecting && connectionStatus == "C")
             {
-                sample.Add("Disconnect");
-                sample.Add("Connecting");
-                Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "ConnectionTestStatusList", sample);
+                status.Add("Disconnect");
+                status.Add("Connecting");
+                Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "ConnectionTestStatusList", status);
 
             }
 			if (_vpnHoodClient != null && _vpnHoodClient.State == ClientState.Connected)
             {
             	
-                sample.Add("Disconnect");
-                sample.Add("Connected");
+                status.Add("Disconnect");
+                status.Add("Connected");
                 
-                Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "ConnectionTestStatusList", sample);
+                Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current, "ConnectionTestStatusList", status);
                 	
             }
         }
@@ -527,10 +527,10 @@ namespace VPNAPP3.Droid
                     if (_vpnHoodClient.State != ClientState.None && _vpnHoodClient.State != ClientState.Disposed)
                     {
                         long totalData =  _vpnHoodClient.SessionTraffic.Received +  _vpnHoodClient.SessionTraffic.Sent;
-                        double gb = totalData / (1024);
-                        gb = gb / (1024);
+                        double mb = totalData / (1024);
+                        mb = mb / (1024);
                         double dataUsed = double.Parse(Preferences.Get("usage", "0").ToString());
-                        dataUsed = dataUsed + gb;
+                        dataUsed = dataUsed + mb;
                         Preferences.Set("usage",dataUsed.ToString());
                     }
                 }
@@ -543,7 +543,7 @@ namespace VPNAPP3.Droid
         protected override void OnDestroy()
         {
             connectionInfo.Clear();
-            cancellationRquest = true;
+            cancellationRequest = true;
             tokenSource.Cancel();
             if (IsConnectingOrConnected)
             	Disconnect();
