@@ -277,7 +277,7 @@ namespace VPNAPP3
                         int percentage = 100 / services.Count();
                         progressConnectionStepts.ProgressTo(percentage * 0.01, 500, Easing.Linear);
                         lblConenctionProgressPercentage.Text = percentage.ToString() + "%";
-                        lblConenctionProgress.Text = "سرور: " + 1.ToString() + " - " + services.Count().ToString();
+                        lblConenctionProgress.Text = "سرور: 1 - " + services.Count().ToString();
                     });
                 }
 
@@ -289,7 +289,7 @@ namespace VPNAPP3
                         {
                             using (var wc = new System.Net.Http.HttpClient())
                             {
-                                string response = (await wc.GetAsync(services[i])).Content.ReadAsStringAsync().Result.ToString();
+                                string response = (await wc.GetAsync(services[i])).Content.ReadAsStringAsync().Result;
                                 string responseResult = Decrypt(response);
                                 if (!String.IsNullOrEmpty(responseResult))
                                 {

@@ -18,8 +18,6 @@ namespace VPNAPP3
         //connectivity selection
         private void btnServerListTesting_Clicked_2(object sender, EventArgs e)
         {
-            string operatorCode = string.Empty;
-
             // The list is cleared first so that only the current selection is sent.
             lstConnection.Clear();
 
@@ -94,8 +92,6 @@ namespace VPNAPP3
         {
             DisplayInfo di = Xamarin.Essentials.DeviceDisplay.MainDisplayInfo;
 
-            di.Orientation.GetType();
-            di.Rotation.GetType();
             var width = di.Width;
             var height = di.Height;
             var density = di.Density;
@@ -114,8 +110,6 @@ namespace VPNAPP3
         {
             DisplayInfo di = Xamarin.Essentials.DeviceDisplay.MainDisplayInfo;
 
-            di.Orientation.GetType();
-            di.Rotation.GetType();
             var width = di.Width;
             var height = di.Height;
             var density = di.Density;
@@ -245,7 +239,6 @@ namespace VPNAPP3
 
                 // The flag is forced to true so the one-second timer below keeps repeating until
                 // an ad load is requested or the popup is dismissed.
-                checkTimerLoadingAd = false;
                 checkTimerLoadingAd = true;
 
                 // Returning checkTimerLoadingAd decides whether the timer fires again. It polls

@@ -99,11 +99,11 @@ namespace VPNAPP3
                         timeoutSeconds--;
                         if (popupOperation == "ME")
                         {
-                            btnExtendSessionManually.Text = $"{timeoutSeconds.ToString()} بارگذاری....";
+                            btnExtendSessionManually.Text = $"{timeoutSeconds} بارگذاری....";
                         }
                         else
                         {
-                            BtnExtendDuration.Text = $"{timeoutSeconds.ToString()} بارگذاری....";
+                            BtnExtendDuration.Text = $"{timeoutSeconds} بارگذاری....";
                         }
                         if (timeoutSeconds == 0)
                         {

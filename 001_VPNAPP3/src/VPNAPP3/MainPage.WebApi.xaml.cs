@@ -44,8 +44,7 @@ namespace VPNAPP3
         }
         private void resetVPNSessionTimeoutCountDown(bool firstConnection = false)
         {
-            TimeSpan tsCountDown;
-            tsCountDown = vpnSessionTimeoutCountDown - DateTime.UtcNow;
+            TimeSpan tsCountDown = vpnSessionTimeoutCountDown - DateTime.UtcNow;
 
             if (vpnSessionTimeoutRewardType == "try_15")
             {
@@ -86,7 +85,7 @@ namespace VPNAPP3
                 }
                 else
                 {
-                    timeremaining = string.Format("{0:D2}", (int)tsCountDown.TotalMinutes) + " دقیقه"; ;
+                    timeremaining = string.Format("{0:D2}", (int)tsCountDown.TotalMinutes) + " دقیقه";
                 }
 
 
@@ -302,15 +301,13 @@ namespace VPNAPP3
             await Task.Delay(500).ConfigureAwait(false);
             if (!tokenSource.IsCancellationRequested)
             {
-                string country = string.Empty;
                 var contentCountry = new FormUrlEncodedContent(new[]
                     {
-                    new KeyValuePair<string, string>("Token", Encrypt(approvedConnectionIPAddress.ToString()))
+                    new KeyValuePair<string, string>("Token", Encrypt(approvedConnectionIPAddress))
                     });
-                country = await postJob("country", contentCountry);
+                string country = await postJob("country", contentCountry);
 
-                List<string> allowedCountries = new List<string>();
-                allowedCountries = dtServersConnectionList.Rows[0]["allowed_countries"].ToString().Split(',').ToList();
+                List<string> allowedCountries = dtServersConnectionList.Rows[0]["allowed_countries"].ToString().Split(',').ToList();
                 if (country != "E" && country != "CE")
                 {
 
@@ -373,14 +370,11 @@ namespace VPNAPP3
         }
         public String DataTableToJSONWithJSONNet(DataTable table)
         {
-            String JSONString = String.Empty;
-            JSONString = JsonConvert.SerializeObject(table);
-            return JSONString;
+            return JsonConvert.SerializeObject(table);
         }
         public DataTable JsonToDataTable(String jsonArray)
         {
-            DataTable retVal = (DataTable)JsonConvert.DeserializeObject(jsonArray, (typeof(DataTable)));
-            return retVal;
+            return JsonConvert.DeserializeObject<DataTable>(jsonArray);
         }
         protected async Task<String> postJob_2(String operation, NameValueCollection valueCollection)
         {
@@ -409,7 +403,7 @@ namespace VPNAPP3
             {
                 using (HttpClient wc = new HttpClient())
                 {
-                    myResponse = (await wc.PostAsync(appURL + "/api/" + operation, formContent)).Content.ReadAsStringAsync().Result.ToString();
+                    myResponse = (await wc.PostAsync(appURL + "/api/" + operation, formContent)).Content.ReadAsStringAsync().Result;
                 }
             }
             catch (Exception e)
@@ -428,7 +422,7 @@ namespace VPNAPP3
                 using (HttpClient wc = new HttpClient())
                 {
                     String postURL = "";
-                    myResponse = (await wc.GetAsync(postURL)).Content.ReadAsStringAsync().Result.ToString();
+                    myResponse = (await wc.GetAsync(postURL)).Content.ReadAsStringAsync().Result;
 
 
                 }
@@ -515,10 +509,6 @@ namespace VPNAPP3
         }
         private void btnDisconnect_Clicked(object sender, EventArgs e)
         {
-            if (startTimer)
-            {
-                startTimer.ToString();
-            }
             startTimer = false;
             MessagingCenter.Send<object, List<String>>(this, "disconnectvpn", lstConnection);
 
@@ -678,7 +668,7 @@ namespace VPNAPP3
                                                     btnDisconnect_Clicked(new object(), new EventArgs());
                                                     Device.BeginInvokeOnMainThread(async () =>
                                                     {
-                                                        await DisplayAlert("دسترسی محدود", "سهمیه ترافیک روزانه شما به اتمام رسیده است. ", null, "ادامه"); ;
+                                                        await DisplayAlert("دسترسی محدود", "سهمیه ترافیک روزانه شما به اتمام رسیده است. ", null, "ادامه");
                                                     });
                                                 }
                                             }
@@ -774,7 +764,7 @@ namespace VPNAPP3
                         {
                             new KeyValuePair<string, string>("Token", Encrypt(token)),
                             new KeyValuePair<string, string>("UsageToken", Encrypt(totalUsage.ToString())),
-                            new KeyValuePair<string, string>("UToken", Encrypt(userId.ToString()) )
+                            new KeyValuePair<string, string>("UToken", Encrypt(userId))
                         });
                             String upload = await postJob("update_user_usage", content);
                             if (upload == "E" || upload == "CE" || upload == "")

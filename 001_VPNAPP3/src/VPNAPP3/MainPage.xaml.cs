@@ -140,8 +140,6 @@ namespace VPNAPP3
             };
             CrossMTAdmob.Current.OnUserEarnedReward += async (sender, args) =>
             {
-                var rewardType = args.RewardType;
-                var rewardAmount = args.RewardAmount;
                 rewardGained = true;
             };
 
@@ -191,7 +189,7 @@ namespace VPNAPP3
 
                         // These branches each add visibility on top of the reset above. Any other
                         // status leaves all logos and the connect button hidden.
-                        if (arg[1].ToString() == "Disconnected")
+                        if (arg[1] == "Disconnected")
                         {
                             layoutLoading.IsVisible = false;
                             btnOption3.IsVisible = true;
@@ -199,13 +197,13 @@ namespace VPNAPP3
                             btnOption3.IsEnabled = true;
                             btnOption3.Text = "اتصال به شبکه";
                         }
-                        if (arg[1].ToString() == "Connecting")
+                        if (arg[1] == "Connecting")
                         {
                             imgLogoConnecting.IsVisible = true;
                             btnOption3.IsVisible = false;
                             btnDisconnect.IsVisible = true;
                         }
-                        if (arg[1].ToString() == "Connected")
+                        if (arg[1] == "Connected")
                         {
                             imgLogoConnected.IsVisible = true;
                             btnDisconnect.IsVisible = true;
@@ -220,23 +218,23 @@ namespace VPNAPP3
                 {
                     Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                     {
-                        lblConnectionStatus.Text = arg[1].ToString();
+                        lblConnectionStatus.Text = arg[1];
                         imgLogoDisconnected.IsVisible = false;
                         imgLogoConnected.IsVisible = false;
                         imgLogoConnecting.IsVisible = false;
                         grdUsage.IsVisible = false;
 
-                        if (arg[1].ToString() == "Disconnected")
+                        if (arg[1] == "Disconnected")
                         {
                             userId = string.Empty;
                             startTimer = false;
                         }
-                        if (arg[1].ToString() == "Connecting")
+                        if (arg[1] == "Connecting")
                         {
                             imgLogoConnecting.IsVisible = true;
                             startTimer = false;
                         }
-                        if (arg[1].ToString() == "Connected")
+                        if (arg[1] == "Connected")
                         {
                             imgLogoConnected.IsVisible = true;
                             grdUsage.IsVisible = true;
@@ -245,7 +243,7 @@ namespace VPNAPP3
                         // This is a second Disconnected check that restores the idle layout and
                         // clears connectionAction. After that, later ConnectionStatus messages are
                         // ignored until a new connect sets it to "100" again.
-                        if (arg[1].ToString() == "Disconnected")
+                        if (arg[1] == "Disconnected")
                         {
                             layoutLoading.IsVisible = false;
                             vpnURL.IsVisible = false;
@@ -286,7 +284,7 @@ namespace VPNAPP3
                     lblTotalUsagePercentage.IsVisible = false;
 
 
-                    if (arg[1].ToString() == "Disconnected")
+                    if (arg[1] == "Disconnected")
                     {
                         adLoaded = false;
                         Preferences.Set("adLoaded", "N");
@@ -349,7 +347,7 @@ namespace VPNAPP3
                             scrollWaitingToBuildConnection.IsVisible = true;
                         }
                     }
-                    if (arg[1].ToString() == "Connecting")
+                    if (arg[1] == "Connecting")
                     {
                         startTimer = false;
                         framConnectionStatus.BackgroundColor = Color.FromHex("#F5BE01");
@@ -383,7 +381,7 @@ namespace VPNAPP3
                                 // The timer closure captured the status list from the message that
                                 // started it. It does not see later messages, so the Connected and
                                 // Disconnected branches react only if that list itself changes.
-                                if (arg[1].ToString() == "Connecting" && checkTimerConnecting == true)
+                                if (arg[1] == "Connecting" && checkTimerConnecting == true)
                                 {
                                     if (timeoutSeconds == 0)
                                     {
@@ -394,11 +392,11 @@ namespace VPNAPP3
                                         lblConnectionStatus.Text = " در حال اتصال (" + timeoutSeconds.ToString() + ")...";
                                     }
                                 }
-                                else if (arg[1].ToString() == "Connected")
+                                else if (arg[1] == "Connected")
                                 {
                                     lblConnectionStatus.Text = "ارتباط برقرار است";
                                 }
-                                else if (arg[1].ToString() == "Disconnected")
+                                else if (arg[1] == "Disconnected")
                                 {
                                     lblConnectionStatus.Text = "خارج از شبكه";
                                 }
@@ -412,7 +410,7 @@ namespace VPNAPP3
                             });
                         }
                     }
-                    if (arg[1].ToString() == "Connected")
+                    if (arg[1] == "Connected")
                     {
                         checkTimerConnecting = false;
                         framConnectionStatus.BackgroundColor = Color.FromHex("#4CB25A");
@@ -472,7 +470,7 @@ namespace VPNAPP3
                             });
                         }
                     }
-                    if (arg[1].ToString() == "Disconnected")
+                    if (arg[1] == "Disconnected")
                     {
                         btnAutoSelectServer.IsVisible = true;
                         btnAutoSelectServerExpress.IsVisible = true;
@@ -513,9 +511,9 @@ namespace VPNAPP3
             {
                 // Each approval code is handled only once, so repeated messages do not post or
                 // register again.
-                if (lstApprovedConnections.Contains(arg.ToString()) == false)
+                if (lstApprovedConnections.Contains(arg) == false)
                 {
-                    lstApprovedConnections.Add(arg.ToString());
+                    lstApprovedConnections.Add(arg);
                     if (arg == "0")
                     {
                         // ConfigureAwait(false) moves the rest of this handler off the UI thread.
@@ -639,7 +637,7 @@ namespace VPNAPP3
                                 // A negative cached value makes the daily total reload from the
                                 // stored preference once a session, and the session's bytes are
                                 // added to that starting value on every tick.
-                                if (currentUsageMB < 0) currentUsageMB = double.Parse(Preferences.Get("usage", "0").ToString());
+                                if (currentUsageMB < 0) currentUsageMB = double.Parse(Preferences.Get("usage", "0"));
                                 double totalUsageInMB = currentUsageMB + sessionUsageInMB;
                                 Preferences.Set("usage", totalUsageInMB.ToString());
                                 // The percentage is based on the max_usage of the row whose index

@@ -63,8 +63,7 @@ namespace VPNAPP3
 
         private void btn_watch_Ad_Clicked(object sender, EventArgs e)
         {
-            string operation = viewingOperation;
-            if (operation == "ME")
+            if (viewingOperation == "ME")
             {
                 // This flag must be set before polling starts, because the loop only waits on
                 // "adLoaded".

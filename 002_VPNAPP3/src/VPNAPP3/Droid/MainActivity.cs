@@ -349,10 +349,9 @@ namespace VPNAPP3.Droid
                     }
 
                     // A fresh client id for every test attempt.
-                    Guid clientId = Guid.Parse(Guid.NewGuid().ToString());
+                    Guid clientId = Guid.NewGuid();
 
                     /* server config */
-                    accessKey = accessKey;
                     Token token = Token.FromAccessKey(accessKey);
 
                     IPacketCapture capture = await Device.CreatePacketCapture();
@@ -363,7 +362,7 @@ namespace VPNAPP3.Droid
                         var parts = appsAndTimeout.Split('|');
                         if (parts != null && parts.Length > 0)
                         {
-                            tcptimeouttime = int.Parse(parts[1].ToString());
+                            tcptimeouttime = int.Parse(parts[1]);
                             // Apps are applied whenever the app part is not empty, a lone id too.
                             if (!string.IsNullOrEmpty(appsAndTimeout) && !string.IsNullOrEmpty(parts[0]))
                             {
@@ -529,7 +528,7 @@ namespace VPNAPP3.Droid
                         long totalData =  _vpnHoodClient.SessionTraffic.Received +  _vpnHoodClient.SessionTraffic.Sent;
                         double mb = totalData / (1024);
                         mb = mb / (1024);
-                        double dataUsed = double.Parse(Preferences.Get("usage", "0").ToString());
+                        double dataUsed = double.Parse(Preferences.Get("usage", "0"));
                         dataUsed = dataUsed + mb;
                         Preferences.Set("usage",dataUsed.ToString());
                     }
